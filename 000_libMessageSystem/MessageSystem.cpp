@@ -209,7 +209,7 @@ void MessageSystem::Poll(uint32_t wait) {
         if (c->m_nFd >= 0)
             getsockopt(c->m_nFd, SOL_SOCKET, SO_ERROR, &nError, &n);
         m_vConnectors.erase(std::find(m_vConnectors.begin(), m_vConnectors.end(), c));
-        if (c->m_nFd >= 0 && nError == 0) {
+        if (nError == 0) {
             c->m_pOnSuccess(AddChannel(c->m_nFd), c->m_pUserData);
         } else {
             if (c->m_nFd >= 0)
