@@ -206,6 +206,18 @@ namespace ManagedMessageSystem.Tests
         }
 
         [Fact]
+        public void ASendBufferReplacedByANewSystemCanBeCollected()
+        {
+            new MessageSystem().Dispose();
+            long before = GC.GetTotalMemory(true);
+            for (int i = 0; i < 100; ++i)
+            {
+                new MessageSystem().Dispose();
+            }
+            Assert.True(GC.GetTotalMemory(true) - before < 1 << 20);
+        }
+
+        [Fact]
         public void ChannelIsLostOnceWhenThePeerGoes()
         {
             using MessageSystem serverMs = new MessageSystem();

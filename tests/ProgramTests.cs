@@ -17,7 +17,7 @@ namespace ManagedMessageSystem.Tests
     /// </summary>
     public class ProgramTests
     {
-        const string Answer = "a=10,b=12121212,c=hello world";
+        const string Answer = "a=10,b=12121212,c=110";
 
         sealed class RunningProgram : IDisposable
         {

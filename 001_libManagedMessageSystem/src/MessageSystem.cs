@@ -21,11 +21,13 @@ namespace libManagedMessageSystem {
             Ns = new NetStream();
             // Sends fail with "TryWrite Error" once a written message exceeds these 65535 bytes.
             NsBuffer = new byte[65535];
-            // The buffer is pinned so the raw pointer handed to Ns stays valid; the handle is
-            // never stored, so the pin lasts for the life of the process.
-            GCHandle hBuffer = GCHandle.Alloc(NsBuffer, GCHandleType.Pinned);
+            // The buffer is pinned so the raw pointer handed to Ns stays valid; the pin on the
+            // buffer it replaces is released.
+            if (NsBufferHandle.IsAllocated)
+                NsBufferHandle.Free();
+            NsBufferHandle = GCHandle.Alloc(NsBuffer, GCHandleType.Pinned);
             Ns.Reset(
-                (byte*)hBuffer.AddrOfPinnedObject().ToPointer(),
+                (byte*)NsBufferHandle.AddrOfPinnedObject().ToPointer(),
                 (uint)NsBuffer.Length
             );
 
@@ -148,6 +150,7 @@ namespace libManagedMessageSystem {
         /// </summary>
         internal static NetStream Ns;
         private static byte[] NsBuffer;
+        private static GCHandle NsBufferHandle;
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ namespace ManagedEchoClient
                     // A fresh Packet per message, so values never carry over between answers.
                     Packet packet = new Packet();
                     packet.Read(ns);
-                    Console.WriteLine("a={0},b={1},c={2}", packet.a, packet.b, packet.s);
+                    Console.WriteLine("a={0},b={1},c={2}", packet.a, packet.b, packet.c);
                     break;
             }
 
