@@ -28,14 +28,12 @@ namespace libManagedMessageSystem {
 
         public unsafe byte ReadByte() {
             TryRead(1);
-            byte rtb = m_pData[m_nReadPos++];
-            return rtb;
+            return m_pData[m_nReadPos++];
         }
 
         public unsafe sbyte ReadSByte() {
             TryRead(1);
-            byte rtb = m_pData[m_nReadPos++];
-            return (sbyte)rtb;
+            return (sbyte)m_pData[m_nReadPos++];
         }
 
         /// <summary>
@@ -74,7 +72,7 @@ namespace libManagedMessageSystem {
             TryRead(4);
             float* rtb = (float*)(m_pData + m_nReadPos);
             m_nReadPos += 4;
-            return (float)*rtb;
+            return *rtb;
         }
 
         /// <summary>
@@ -154,8 +152,8 @@ namespace libManagedMessageSystem {
                 throw new System.Exception("TryRead Error");
         }
 
-        private void TryWrite(uint nLenght) {
-            if (m_nWritePos > m_nLength || nLenght > m_nLength - m_nWritePos)
+        private void TryWrite(uint nLength) {
+            if (m_nWritePos > m_nLength || nLength > m_nLength - m_nWritePos)
                 throw new System.Exception("TryWrite Error");
         }
 
