@@ -79,12 +79,12 @@ namespace libManagedMessageSystem {
 
             public void Listen(IntPtr ms, string ip, ushort port, OnAccept a) {
                 m_pa = a;
-                libMessageSystemApi.OnAccept normal = this.OnAccept;
+                libMessageSystemApi.OnAccept onAccept = this.OnAccept;
                 // The handle is never freed, so the listener callback stays alive as long as the
                 // process does.
-                m_h = GCHandle.Alloc(normal);
+                m_h = GCHandle.Alloc(onAccept);
                 libMessageSystemApi.MessageSystemListenLocalSystem(
-                    ms, ip, port, normal, IntPtr.Zero
+                    ms, ip, port, onAccept, IntPtr.Zero
                 );
             }
 
@@ -109,13 +109,13 @@ namespace libManagedMessageSystem {
                 m_ps = s;
                 m_pf = f;
 
-                libMessageSystemApi.OnConnectSuccess normal1 = this.OnConnectSuccess;
-                m_h1 = GCHandle.Alloc(normal1);
-                libMessageSystemApi.OnConnectFailed normal2 = this.OnConnectFailed;
-                m_h2 = GCHandle.Alloc(normal2);
+                libMessageSystemApi.OnConnectSuccess onConnectSuccess = this.OnConnectSuccess;
+                m_h1 = GCHandle.Alloc(onConnectSuccess);
+                libMessageSystemApi.OnConnectFailed onConnectFailed = this.OnConnectFailed;
+                m_h2 = GCHandle.Alloc(onConnectFailed);
 
                 libMessageSystemApi.MessageSystemConnectRemoteSystem(
-                    ms, ip, port, normal1, normal2, IntPtr.Zero
+                    ms, ip, port, onConnectSuccess, onConnectFailed, IntPtr.Zero
                  );
             }
 
@@ -169,17 +169,17 @@ namespace libManagedMessageSystem {
         public unsafe void Open(IMessageHandler h) {
             m_pHandler = h;
 
-            libMessageSystemApi.OnLost prequest1 = this.OnLost;
-            m_h1 = GCHandle.Alloc(prequest1);
+            libMessageSystemApi.OnLost onLost = this.OnLost;
+            m_h1 = GCHandle.Alloc(onLost);
 
-            libMessageSystemApi.OnMsg prequest2 = this.OnMsg;
-            m_h2 = GCHandle.Alloc(prequest2);
+            libMessageSystemApi.OnMsg onMsg = this.OnMsg;
+            m_h2 = GCHandle.Alloc(onMsg);
 
 
             libMessageSystemApi.MessageChannelOpen(
                 m_pMessageChannel,
-                prequest1,
-                prequest2
+                onLost,
+                onMsg
             );
 
             // Registration in the static list keeps this channel reachable until OnLost removes
